@@ -42,23 +42,30 @@ namespace Foresight.Service.Stubs
         }
 
         /// <summary>
-        /// One line: the method, the app name, then Name=Value for each field, tab separated. Line
-        /// breaks inside a value are written as \r and \n.
+        /// One line: the method, the app name, then the entry's fields.
         /// </summary>
         private void WriteEntry(string method, string appname, XmlDocument doc)
         {
+            string line = method + "\t" + appname + FormatFields(doc.DocumentElement) + Environment.NewLine;
+            lock (_Locks)
+            {
+                File.AppendAllText(_LogFile, line);
+            }
+        }
+
+        /// <summary>
+        /// A tab, then Name=Value, for each child element. Line breaks inside a value are written as
+        /// \r and \n, so a record stays on one line.
+        /// </summary>
+        public static string FormatFields(XmlNode root)
+        {
             StringBuilder sb = new StringBuilder();
-            sb.Append(method).Append('\t').Append(appname);
-            foreach (XmlNode node in doc.DocumentElement.ChildNodes)
+            foreach (XmlNode node in root.ChildNodes)
             {
                 sb.Append('\t').Append(node.Name).Append('=');
                 sb.Append(node.InnerText.Replace("\r", "\\r").Replace("\n", "\\n"));
             }
-            sb.Append(Environment.NewLine);
-            lock (_Locks)
-            {
-                File.AppendAllText(_LogFile, sb.ToString());
-            }
+            return sb.ToString();
         }
 
         /// <summary>

@@ -16,11 +16,19 @@ namespace Foresight.Service.Tests
 
         public BackEndFixture()
         {
+            _BackEnd = BackEnd.Start(FreePort(), Path.Combine(Path.GetTempPath(), "stub-" + Guid.NewGuid().ToString("N")));
+        }
+
+        /// <summary>
+        /// A loopback port that nothing listens on at the moment.
+        /// </summary>
+        public static int FreePort()
+        {
             TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
             probe.Start();
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
-            _BackEnd = BackEnd.Start(port, Path.Combine(Path.GetTempPath(), "stub-" + Guid.NewGuid().ToString("N")));
+            return port;
         }
 
         public string DataFolder => _BackEnd.DataFolder;

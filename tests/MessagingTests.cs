@@ -43,7 +43,8 @@ namespace Foresight.Service.Tests
         private static string[] WaitForLines(string path, int count)
         {
             string[] lines = new string[0];
-            for (int i = 0; i < 100 && lines.Length < count; i++)
+            // The client posts on the thread pool, which grows slowly while its calls block.
+            for (int i = 0; i < 300 && lines.Length < count; i++)
             {
                 Thread.Sleep(100);
                 if (File.Exists(path))
