@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Net;
 using Foresight.Service.Cache;
 using Foresight.Service.Location;
 using Foresight.Service.MobileNotify;
@@ -45,6 +46,7 @@ namespace Foresight.Service.Tests
             cache.SetValue("key", new byte[] { 7, 8 }, TimeSpan.FromMinutes(1));
 
             Assert.Equal(new byte[] { 7, 8 }, cache.GetValue("key"));
+            Assert.Throws<WebException>(() => new CacheClient("fallback", new[] { dead, dead }).GetValue("key"));
         }
 
         [Fact]
