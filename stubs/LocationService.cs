@@ -1,6 +1,7 @@
 // Stand-in for the back-end services that the Foresight.Service clients call; not the real services.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 using Foresight.Service.Location;
 
@@ -29,7 +30,7 @@ namespace Foresight.Service.Stubs
                     case "1":
                         string[] point = text.Split(',');
                         AddressInfo found;
-                        if (_Addresses.TryGetValue((Convert.ToDouble(point[0]), Convert.ToDouble(point[1])), out found))
+                        if (_Addresses.TryGetValue((Convert.ToDouble(point[0], CultureInfo.InvariantCulture), Convert.ToDouble(point[1], CultureInfo.InvariantCulture)), out found))
                             return Encoding.UTF8.GetBytes(found.ToString());
                         return new byte[0];
                     default:

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Net;
 using Foresight.Service.Cache;
@@ -63,6 +64,20 @@ namespace Foresight.Service.Tests
             Assert.Equal("London", found.City);
             Assert.Equal(office.ToString(), found.ToString());
             Assert.Null(client.GetAddress(10, 10));
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                client.RegisterAddress(new AddressInfo() { Latitude = 53.5, Longitude = 9.75, City = "Hamburg", Source = "test" });
+                found = client.GetAddress(53.5, 9.75);
+                Assert.Equal("Hamburg", found.City);
+                Assert.Equal(53.5, found.Latitude);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Text;
 
 namespace Foresight.Service.Location
@@ -20,9 +21,9 @@ namespace Foresight.Service.Location
 
         public AddressInfo GetAddress(double latitude, double longitude)
         {
-            // The coordinates are formatted with the current culture. Where the decimal separator
-            // is ',', the text "1,5,2,5" cannot be told apart.
-            byte[] buffer = Encoding.UTF8.GetBytes(string.Format("{0},{1}", latitude, longitude));
+            // The coordinates are formatted with the invariant culture, so the ',' between them is
+            // never also a decimal separator.
+            byte[] buffer = Encoding.UTF8.GetBytes(string.Format(CultureInfo.InvariantCulture, "{0},{1}", latitude, longitude));
             byte[] ret = PostToServer("1", false, buffer);
             // A reply of 0 or 1 byte is treated as no address and gives null.
             if (ret == null || ret.Length <= 1)
@@ -70,10 +71,9 @@ namespace Foresight.Service.Location
         public void FromString(string s)
         {
             string[] buffers = s.Split(new char[] { SPLITCHAR });
-            // The numbers are parsed with the current culture. Writer and reader must agree on it,
-            // or the values shift or throw.
-            Latitude = Convert.ToDouble(buffers[0]);
-            Longitude = Convert.ToDouble(buffers[1]);
+            // The numbers are parsed with the invariant culture, as ToString writes them.
+            Latitude = Convert.ToDouble(buffers[0], CultureInfo.InvariantCulture);
+            Longitude = Convert.ToDouble(buffers[1], CultureInfo.InvariantCulture);
             Address = buffers[2];
             LongLabel = buffers[3];
             ShortLabel = buffers[4];
@@ -90,9 +90,9 @@ namespace Foresight.Service.Location
         public override string ToString()
         {
             StringBuilder sb = new StringBuilder();
-            sb.Append(Latitude);
+            sb.Append(Latitude.ToString(CultureInfo.InvariantCulture));
             sb.Append(SPLITCHAR);
-            sb.Append(Longitude);
+            sb.Append(Longitude.ToString(CultureInfo.InvariantCulture));
             sb.Append(SPLITCHAR);
             sb.Append(Address == null ? string.Empty : Address);
             sb.Append(SPLITCHAR);
