@@ -25,7 +25,7 @@ namespace Foresight.Service
         }
 
         static HttpClient _Client = null;
-        static object _sycobj = new object();
+        static object _syncobj = new object();
         /// <summary>
         /// Lazily creates one shared HttpClient; the unlocked read is a fast path and the second
         /// check under the lock stops two threads from each building a client.
@@ -36,7 +36,7 @@ namespace Foresight.Service
             if (cli != null)
                 return cli;
 
-            lock (_sycobj)
+            lock (_syncobj)
             {
                 if (_Client != null)
                     return _Client;

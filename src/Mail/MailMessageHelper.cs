@@ -167,13 +167,13 @@ namespace Foresight.Service.Mail
             {
                 // Every view is rebuilt as HTML from the message body, whatever type the original
                 // view had.
-                AlternateView flat = AlternateView.CreateAlternateViewFromString(message.Body, Encoding.UTF8, MediaTypeNames.Text.Html);
+                AlternateView htmlview = AlternateView.CreateAlternateViewFromString(message.Body, Encoding.UTF8, MediaTypeNames.Text.Html);
                 foreach (XmlNode l in item.SelectNodes("LinkedResource"))
                 {
-                    flat.LinkedResources.Add(ToLinkedResource(l));
+                    htmlview.LinkedResources.Add(ToLinkedResource(l));
                 }
 
-                message.AlternateViews.Add(flat);
+                message.AlternateViews.Add(htmlview);
             }
 
             return message;
@@ -235,11 +235,11 @@ namespace Foresight.Service.Mail
             // it by ContentId.
             if ((linkedresources != null) && (linkedresources.Count() > 0))
             {
-                AlternateView flat = AlternateView.CreateAlternateViewFromString(mailmsg.Body, Encoding.UTF8, MediaTypeNames.Text.Html);
-                mailmsg.AlternateViews.Add(flat);
+                AlternateView htmlview = AlternateView.CreateAlternateViewFromString(mailmsg.Body, Encoding.UTF8, MediaTypeNames.Text.Html);
+                mailmsg.AlternateViews.Add(htmlview);
                 foreach (var item in linkedresources)
                 {
-                    flat.LinkedResources.Add(item);
+                    htmlview.LinkedResources.Add(item);
                 }
             }
 
