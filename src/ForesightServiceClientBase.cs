@@ -108,9 +108,7 @@ namespace Foresight.Service
                 };
 
 
-            byte[] results = HttpHelper.PostToServerViaHttpWebRequest(Url, headers, cdata, true);
-
-            return results;
+            return HttpHelper.PostToServerViaHttpWebRequest(Url, headers, cdata, true);
         }
 
 

@@ -132,7 +132,7 @@ namespace Foresight.Service
                 }
             }
 
-            using (var resstream = ((HttpWebResponse)req.GetResponse()).GetResponseStream())
+            using (var resstream = req.GetResponse().GetResponseStream())
             {
 
                 byte[] results;

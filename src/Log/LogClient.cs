@@ -150,8 +150,7 @@ namespace Foresight.Service.Log
             byte[] data = PostToServer("3", false, buffer);
             if (data == null || data.Length <= 1)
                 throw new Exception("Failed to get resource lock.");
-            string ret = Encoding.UTF8.GetString(data);
-            return ret;
+            return Encoding.UTF8.GetString(data);
         }
 
         /// <summary>

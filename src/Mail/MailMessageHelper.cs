@@ -160,8 +160,7 @@ namespace Foresight.Service.Mail
             }
             foreach (XmlNode item in node.SelectNodes("Attachment"))
             {
-                Attachment att = ToAttachment(item);
-                message.Attachments.Add(att);
+                message.Attachments.Add(ToAttachment(item));
             }
             foreach (XmlNode item in node.SelectNodes("AlternateView"))
             {

@@ -62,7 +62,7 @@ namespace Foresight.Service.Mail
             if (string.IsNullOrWhiteSpace(retstr))
                 return new SMSMessage[0];
 
-            List<SMSMessage> messages = new List<Mail.SMSMessage>();
+            List<SMSMessage> messages = new List<SMSMessage>();
             SMSMessage.LoadFromString(retstr, messages);
             return messages.ToArray();
         }
@@ -95,7 +95,7 @@ namespace Foresight.Service.Mail
             if (string.IsNullOrWhiteSpace(retstr))
                 return new SMSPhoneNumber[0];
 
-            List<SMSPhoneNumber> numbers = new List<Mail.SMSPhoneNumber>();
+            List<SMSPhoneNumber> numbers = new List<SMSPhoneNumber>();
             SMSPhoneNumber.FromText(retstr, numbers);
             return numbers.ToArray();
         }

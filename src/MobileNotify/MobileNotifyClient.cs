@@ -38,7 +38,7 @@ namespace Foresight.Service.MobileNotify
 
 
             string ret = string.Empty;
-            using (var resstream = ((HttpWebResponse)req.GetResponse()).GetResponseStream())
+            using (var resstream = req.GetResponse().GetResponseStream())
             {
                 using (var sr = new StreamReader(resstream))
                 {
