@@ -19,7 +19,7 @@ namespace Foresight.Service
         public string AppName { get; private set; }
 
         /// <summary>
-        /// Not read by any shown request path; the HTTP client sets its own 100 second limit
+        /// Not read by any request path; the HTTP client sets its own 100 second limit
         /// separately.
         /// </summary>
         public int Timeout { get; set; } = 100;
